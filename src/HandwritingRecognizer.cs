@@ -695,6 +695,12 @@ public class HandwritingRecognizer
         }
     }
 
+    // Entry for script clients, which pass every argument as text.
+    public string hwRecognize(string sks, string szLang, string multi, string count)
+    {
+        return hwRecognize2(String2Strokes(ref sks), szLang, Str2IntDef(ref multi, 1), Str2IntDef(ref count, 10));
+    }
+
     public string hwRecognize2(short[] sks, string szLang, int multi, int count)
     {
         if (!g_bInited) return outError("Not initialized, or initialization failed!");
