@@ -340,9 +340,9 @@ public class HandwritingRecognizer
                 {
                     //Construct the results output.
                     String subText = getCandAndCorrect(alt);
-                    // Bounding boxes are taken only from the top alternate. Any previous list is
-                    // released first.
-                    if (count == 0)
+                    // Bounding boxes are taken only from the top alternate, and only when bRect
+                    // asks for them. Any previous list is released first.
+                    if (count == 0 && bRect)
                     {
                         if (g_boxs != null)
                         {

@@ -35,6 +35,19 @@ public class HandwritingRecognizerTests
     }
 
     [Fact]
+    public void BoxesComeOnlyWithSetOutRect()
+    {
+        HandwritingRecognizer recognizer = new HandwritingRecognizer();
+        recognizer.setOutJson(true);
+
+        Assert.False(Json(recognizer.hwRecognize2(Cross, "zh", 1, 5)).TryGetProperty("boxs", out _));
+
+        recognizer.setOutRect(true);
+        JsonElement box = Json(recognizer.hwRecognize2(Cross, "zh", 1, 5)).GetProperty("boxs")[0];
+        Assert.Equal("[100,100,900,900]", box.GetRawText());
+    }
+
+    [Fact]
     public void NumberFactoidKeepsOnlyDigits()
     {
         short[] vertical = { 500, 100, 500, 400, 500, 700, 500, 900 };
