@@ -53,19 +53,17 @@ public class HandwritingRecognizer
     {
         try
         {
+            // The reply fields come first, so a failed init can still be reported.
+            g_errorMsg = ""; g_results = new List<string>();
             g_regs = new InkRecognizersClass();
             g_ic = new InkCollectorClass();
             g_mutex = new Mutex();
-            g_errorMsg = ""; g_results = new List<string>();
+            g_bInited = true;
         }
         catch (Exception e)
         {
             g_bInited = false;
             Console.WriteLine("Init error:" + e.Message);
-        }
-        finally
-        {
-            g_bInited = true;
         }
     }
 
@@ -277,17 +275,19 @@ public class HandwritingRecognizer
         {
             if (str[i] == '\\' || str[i] == '"')
             {
-                // A backslash or quote gets a backslash in front of it. Newline and tab are not
-                // turned into escape sequences; the raw character is written twice.
+                // A backslash or quote gets a backslash in front of it; newline and tab become
+                // the escape sequences \n and \t.
                 sb.Append("\\");
             }
             else if (str[i] == '\n')
             {
-                sb.Append("\n");
+                sb.Append("\\n");
+                continue;
             }
             else if (str[i] == '\t')
             {
-                sb.Append("\t");
+                sb.Append("\\t");
+                continue;
             }
             sb.Append(str[i]);
         }
@@ -713,7 +713,7 @@ public class HandwritingRecognizer
         if (null != g_errorMsg && g_errorMsg.Length > 0)
         {
             System.Console.WriteLine("The following data will be wrong:");
-            System.Console.WriteLine(sks);
+            System.Console.WriteLine(string.Join(",", sks ?? new short[0]));
             System.Console.WriteLine("The above data will be wrong.");
         }
         // The mutex is released only on normal return. An exception thrown above would leave it
