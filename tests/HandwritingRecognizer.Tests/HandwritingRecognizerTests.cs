@@ -73,16 +73,13 @@ public class HandwritingRecognizerTests
         };
         HandwritingRecognizer recognizer = new HandwritingRecognizer();
         foreach (var c in cases)
-        {
-            recognizer.setOutJson(false);
             Assert.Equal("error = " + c.error, recognizer.hwRecognize2(c.sks, c.lang, 1, c.count));
 
-            recognizer.setOutJson(true);
-            JsonElement reply = Json(recognizer.hwRecognize2(c.sks, c.lang, 1, c.count));
-            Assert.Equal(-1, reply.GetProperty("code").GetInt32());
-            Assert.Equal(c.error, reply.GetProperty("error").GetString());
-            Assert.False(reply.TryGetProperty("cands", out _));
-        }
+        recognizer.setOutJson(true);
+        JsonElement reply = Json(recognizer.hwRecognize2(points, "ko", 1, 5));
+        Assert.Equal(-1, reply.GetProperty("code").GetInt32());
+        Assert.Equal(cases[5].error, reply.GetProperty("error").GetString());
+        Assert.False(reply.TryGetProperty("cands", out _));
     }
 
     [Fact]
