@@ -445,17 +445,17 @@ public class HandwritingRecognizer
             tmpData = tmpData.TrimEnd(',');
             if (tmpData.Length == 0)
                 return null;
-            String[] Array = Regex.Split(tmpData, ",");
-            if (Array.Length == 0)
+            String[] fields = Regex.Split(tmpData, ",");
+            if (fields.Length == 0)
                 return null;
-            short[] Arrayret = new short[Array.Length];
+            short[] Arrayret = new short[fields.Length];
             int j = 0;
-            foreach (String i in Array)
+            foreach (String field in fields)
             {
                 short num = 0;
                 // Any value that is not a short, or that is outside the short range, makes the
                 // whole input invalid rather than being skipped.
-                if (short.TryParse(i.Trim(), out num) == true)
+                if (short.TryParse(field.Trim(), out num) == true)
                     Arrayret[j++] = num;
                 else
                 {
